@@ -31,13 +31,12 @@ namespace DBHotfixExecuter
 					Console.WriteLine("Loading SQL Statements");
 					int statementCounter = 0;
 					var assembly = System.Reflection.Assembly.GetExecutingAssembly();
-					StreamReader reader = new StreamReader(assembly.GetManifestResourceStream("DBHotfixExecuter.DatabaseScript.sql"));
-					while (reader.Peek() >= 0)
+					using (StreamReader reader = new StreamReader(assembly.GetManifestResourceStream("DBHotfixExecuter.DatabaseScript.sql")))
+					while (reader.Peek() >= 0 || statement.Trim() != string.Empty)
 					{
-						var line = reader.ReadLine();
+						var line = reader.ReadLine() ?? "GO";
 						// Only a line that is exactly "GO" ends a batch; lowercase or indented
-						// separators stay in the batch text. Lines after the last "GO" are never
-						// executed.
+						// separators stay in the batch text. The end of the script ends the last batch.
 						if (line == "GO")
 						{
 							Console.WriteLine(string.Format("Execute statement {0}", ++statementCounter));
@@ -74,6 +73,7 @@ namespace DBHotfixExecuter
 			}
 
 			string subKeyValue = regKey.GetValue("ConnectionString") as string;
+			regKey.Close();
 			if (subKeyValue == null)
 				throw new ApplicationException("The connection string cannot be read. Key = Software\\VideoOS\\Server\\Common\\ConnectionString");
 
