@@ -43,8 +43,8 @@ namespace DBHotfixExecuter
 							sqlCommand.CommandText = statement;
 							// Returns -1 for batches that change no rows through INSERT, UPDATE or
 							// DELETE; any SQL error throws and ends the run before later batches.
-							var rowEffected = sqlCommand.ExecuteNonQuery();
-							Console.WriteLine(string.Format("Rows affected: {0}", rowEffected));
+							var rowsAffected = sqlCommand.ExecuteNonQuery();
+							Console.WriteLine(string.Format("Rows affected: {0}", rowsAffected));
 							statement = string.Empty;
 							continue;
 						}
